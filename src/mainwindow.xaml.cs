@@ -160,12 +160,13 @@ namespace Veldator
 
         private void UpdateVisuals()
         {
-            // Any running worker locks every control that could start another port operation.
+            // Any running worker locks every control that could start another port operation,
+            // except the search button during a speed search, so that it can stop the search.
             // m_worker is set back to null only in the completed handlers.
             bool bWorking = m_worker != null;
             cbPort.IsEnabled = !bWorking;
             cbSpeed.IsEnabled = !bWorking;
-            bFindSpeed.IsEnabled = !bWorking;
+            bFindSpeed.IsEnabled = !bWorking || m_searchingFlag;
             // The button text reads "Stop" only during a speed search. Plain reads and writes do
             // not set m_searchingFlag.
             bFindSpeed.Content = !m_searchingFlag ? "Определить" : "Остановить";
@@ -958,9 +959,11 @@ namespace Veldator
                         break;
                 }
             });
-            // The COM speed field is set to 19200 before the reset finishes, so the read that
-            // follows connects at the post-reset rate.
-            cbSpeed.Text = "19200";
+            // For the 062 only, the COM speed field is set to 19200 before the reset finishes, so
+            // the read that follows connects at the post-reset rate. Clearing pairings on the
+            // 060/061 leaves the adapter's speed as it was.
+            if (deviceType == DeviceType.Asbt062)
+                cbSpeed.Text = "19200";
             m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object o, RunWorkerCompletedEventArgs args) =>
             {
                 if (args.Cancelled)
