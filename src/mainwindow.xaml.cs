@@ -393,9 +393,8 @@ namespace Veldator
                                 {
                                     string[] array = l.Split(' ');
                                     // The version text is built only when the line has at least
-                                    // four space-separated tokens. It stays set on the window
-                                    // after the read, and the completed handler uses it to confirm
-                                    // the adapter was found.
+                                    // four space-separated tokens. The completed handler uses it to
+                                    // confirm the adapter was found, and then clears it.
                                     if (array.Length > 3)
                                         VersionForServiceMode062 = "Версия ПО модуля: " + array[1] + " " + array[2] + " " + array[3];
                                     result.BtSpeed = speed;
@@ -443,18 +442,18 @@ namespace Veldator
         {
             ClearFields();
 
-            m_worker = new BackgroundWorker();
-            m_worker.DoWork += new DoWorkEventHandler(ReadWorkerJob);
-            m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ReadCompleted);
-
-            ReadWorkerTask task = new ReadWorkerTask();
-            task.PortName = cbPort.Text;
             int speed;
             if (!int.TryParse(cbSpeed.Text, out speed))
             {
                 MessageBox.Show("Выберите скорость COM-порта");
                 return;
             }
+            m_worker = new BackgroundWorker();
+            m_worker.DoWork += new DoWorkEventHandler(ReadWorkerJob);
+            m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ReadCompleted);
+
+            ReadWorkerTask task = new ReadWorkerTask();
+            task.PortName = cbPort.Text;
             task.Speeds = new List<int> { speed };
             task.onSuccess = onSuccess;
             m_worker.RunWorkerAsync(task);
@@ -526,6 +525,7 @@ namespace Veldator
                         MessageBox.Show("Адаптер Galleza АС найден");
                 }
             }
+            VersionForServiceMode062 = null;
             m_worker = null;
             m_searchingFlag = false;
             UpdateVisuals();
@@ -538,6 +538,8 @@ namespace Veldator
             }
             else if (e.Error != null)
             {
+                // No verifying read follows a failed write, so its flag is dropped here.
+                wasWritten = false;
                 if (e.Error is UnauthorizedAccessException)
                 {
                     MessageBox.Show("COM-порт занят");
@@ -653,22 +655,22 @@ namespace Veldator
             }
             int btSpeed;
             // The accepted range is 1200 to 115200 inclusive. Values typed in the editable box
-            // need not be in the speed list.
-            if (!(int.TryParse(cbBtSpeed.Text, out btSpeed) && btSpeed >= 1200) || btSpeed > 115200)
+            // need not be in the speed list, except for the 062 type, which takes only listed rates.
+            if (!(int.TryParse(cbBtSpeed.Text, out btSpeed) && btSpeed >= 1200) || btSpeed > 115200
+                || (deviceType == DeviceType.Asbt062 && !m_availableSpeeds.Contains(btSpeed)))
             {
                 MessageBox.Show("Введите корректную скорость адаптера");
                 return;
             }
-            m_worker = new BackgroundWorker();
-            m_worker.DoWork += new DoWorkEventHandler(WriterWorkerJob);
-            m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WriteCompleted);
-
             int speed;
             if (!int.TryParse(cbSpeed.Text, out speed))
             {
                 MessageBox.Show("Выберите скорость COM-порта");
                 return;
             }
+            m_worker = new BackgroundWorker();
+            m_worker.DoWork += new DoWorkEventHandler(WriterWorkerJob);
+            m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WriteCompleted);
 
             WriteWorkerTask task = new WriteWorkerTask();
             task.PortName = cbPort.Text;
@@ -705,8 +707,8 @@ namespace Veldator
         }
 
         /// <summary>
-        /// Maps a link speed to the code sent with "SU". Any speed not listed, including rates the
-        /// field accepts such as 1200, gets the same code as 115200.
+        /// Maps a link speed to the code sent with "SU". BWrite_Click passes only listed speeds; any
+        /// other speed gets the same code as 115200.
         /// </summary>
         private string BtSpeedConverterFor062(int btSpeed)
         {
