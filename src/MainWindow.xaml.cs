@@ -237,11 +237,10 @@ namespace Veldator
         {
             BackgroundWorker worker = (BackgroundWorker)sender;
             ReadWorkerTask task = (ReadWorkerTask)e.Argument;
-            System.String portName = task.PortName;
             List<int> speeds = task.Speeds;
             String line;
             bool bInitialErrorFlag;
-            using (SerialPort port = new SerialPort(portName))
+            using (SerialPort port = new SerialPort(task.PortName))
             {
                 port.ReadTimeout = Properties.Settings.Default.ReadTimeout;
                 port.RtsEnable = true;
