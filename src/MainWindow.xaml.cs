@@ -930,7 +930,7 @@ namespace Veldator
                             // with "SN", so the adapter keeps its serial number across the factory
                             // reset. Nothing is written back if no such line exists, or if the
                             // line does not split into exactly two tokens.
-                            string correctName = lines.FirstOrDefault(stringToCheck => stringToCheck.Contains("Galleza_"));
+                            string correctName = lines.FirstOrDefault(stringToCheck => stringToCheck.Contains(m_serialPrefix));
                             if (correctName != null)
                             {
                                 string[] array = correctName.Split(' ');
